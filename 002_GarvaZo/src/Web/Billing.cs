@@ -10,7 +10,8 @@ public enum BillingEventType
     SubscriptionRenewed,
     SubscriptionCanceled,
     SubscriptionPastDue,
-    Ignored
+    Ignored,
+    OneTimeImported
 }
 
 /// <summary>Billing cadence offered at checkout.</summary>
@@ -27,8 +28,8 @@ public enum PlanAcquisition
     /// Unlike BillingOption, this has None for users who never checked out.
     /// </summary>
     None,
-    Monthly,
-    Annual
+    SubscriptionMonthly,
+    SubscriptionAnnual
 }
 
 /// <summary>State of a paid plan.</summary>

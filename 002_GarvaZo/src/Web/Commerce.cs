@@ -35,6 +35,7 @@ public static class BillingStateReducer
             CurrentPeriodEndUtc = e.CurrentPeriodEndUtc ?? current.CurrentPeriodEndUtc,
             CustomerId = e.CustomerId ?? current.CustomerId,
             SubscriptionId = e.SubscriptionId ?? current.SubscriptionId,
+            LastPaymentId = e.PaymentId ?? current.LastPaymentId,
         },
         BillingEventType.SubscriptionRenewed => current with
         {
@@ -43,6 +44,7 @@ public static class BillingStateReducer
             CurrentPeriodEndUtc = e.CurrentPeriodEndUtc ?? current.CurrentPeriodEndUtc,
             CustomerId = e.CustomerId ?? current.CustomerId,
             SubscriptionId = e.SubscriptionId ?? current.SubscriptionId,
+            LastPaymentId = e.PaymentId ?? current.LastPaymentId,
         },
         BillingEventType.SubscriptionCanceled => current with
         {

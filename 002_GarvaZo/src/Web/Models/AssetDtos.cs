@@ -256,3 +256,79 @@ public class SaveIndicatorSetRequest
     public string? Description { get; set; }
     public List<IndicatorSetItemDto> Items { get; set; } = new();
 }
+
+public class TransactionDto
+{
+    public Guid Id { get; set; }
+    public DateTime TradeDateUtc { get; set; }
+    public TransactionType Type { get; set; }
+    public bool HasJournal { get; set; }
+    public string? Symbol { get; set; }
+    public decimal Quantity { get; set; }
+    public decimal Price { get; set; }
+    public decimal Fees { get; set; }
+    /// <summary>Signed cash effect: negative for money leaving cash (buys, withdrawals).</summary>
+    public decimal CashFlow { get; set; }
+}
+
+public class AddTransactionRequest
+{
+    public TransactionType Type { get; set; }
+    public string? Symbol { get; set; }
+    public decimal Quantity { get; set; }
+    /// <summary>The per-unit price for trades; the amount for cash rows.</summary>
+    public decimal Price { get; set; }
+    public decimal Fees { get; set; }
+    public DateTime TradeDateUtc { get; set; }
+    public string? Notes { get; set; }
+    public JournalInputDto? Journal { get; set; }
+}
+
+public class WeightedMetricDto
+{
+    public string Label { get; set; } = string.Empty;
+    public decimal? Value { get; set; }
+    /// <summary>1 = a fraction shown as a percent; anything else is a ratio.</summary>
+    public int Kind { get; set; }
+    /// <summary>Share of equity value that had the metric, as a fraction.</summary>
+    public decimal Coverage { get; set; }
+}
+
+public class AiUsageDto
+{
+    public int Used { get; set; }
+    public int Limit { get; set; }
+    public int Remaining { get; set; }
+    public int ResetInSeconds { get; set; }
+}
+
+public class WatchlistDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public List<WatchlistItemDto> Items { get; set; } = new();
+}
+
+public class SymbolMatch
+{
+    public string Symbol { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    /// <summary>Display text of the asset type ("Stock", "ETF").</summary>
+    public string? AssetType { get; set; }
+}
+
+public class ChartExplainResult
+{
+    public string? Text { get; set; }
+    public bool Generated { get; set; }
+    public bool AiConfigured { get; set; }
+    public int Limit { get; set; }
+    public int Remaining { get; set; }
+}
+
+public class IndicatorSetItemDto
+{
+    /// <summary>The <see cref="IndicatorKind"/> name, e.g. "Sma".</summary>
+    public string? Kind { get; set; }
+    public double[]? Params { get; set; }
+}

@@ -55,3 +55,14 @@ public enum StatementFrequency
     Annual,
     Quarterly
 }
+
+/// <summary>One security's fundamentals: the snapshot, its statements and where they came from.</summary>
+public class SecurityFundamentals
+{
+    public string Symbol { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    public string? Sector { get; set; }
+    public FundamentalsSnapshot Snapshot { get; set; } = new();
+    public FinancialStatements Statements { get; set; } = new();
+    public string SourceAttribution { get; set; } = string.Empty;
+}

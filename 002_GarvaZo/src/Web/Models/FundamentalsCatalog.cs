@@ -19,7 +19,7 @@ public sealed record FundamentalMetricInfo(
     /// <summary>
     /// A null snapshot yields null instead of invoking the selector.
     /// </summary>
-    public decimal? Value(FundamentalsSnapshot snapshot) => snapshot is null ? (decimal?)null : Selector(snapshot);
+    public decimal? Value(FundamentalsSnapshot? snapshot) => snapshot is null ? (decimal?)null : Selector(snapshot);
 }
 
 public static class FundamentalsCatalog

@@ -688,3 +688,6 @@ public static class IndicatorEducation
         return v.ToString("0.##", Inv);
     }
 }
+
+/// <summary>A beginner lesson for one indicator.</summary>
+public sealed record IndicatorLesson(string Name, string WhatItMeasures, string HowItsRead, string Formula);

@@ -10,5 +10,5 @@ public interface IFundamentalsClient
     /// <summary>
     /// The symbol is passed as given; there is no normalisation in this contract.
     /// </summary>
-    Task<SecurityFundamentals> GetFundamentalsAsync(string symbol, CancellationToken ct = default);
+    Task<SecurityFundamentals?> GetFundamentalsAsync(string symbol, CancellationToken ct = default);
 }

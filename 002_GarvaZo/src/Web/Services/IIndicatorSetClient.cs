@@ -14,9 +14,9 @@ public interface IIndicatorSetClient
 
     Task<IReadOnlyList<IndicatorSetDto>> GetSetsAsync(CancellationToken ct = default);
 
-    Task<IndicatorSetDto> CreateAsync(
+    Task<IndicatorSetDto?> CreateAsync(
         string name,
-        string description,
+        string? description,
         IReadOnlyList<IndicatorSetItemDto> items,
         CancellationToken ct = default);
 

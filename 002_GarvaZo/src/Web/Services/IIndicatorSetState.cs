@@ -12,7 +12,7 @@ public interface IIndicatorSetState
     /// Null means no saved set is active; items may still be applied.
     /// </summary>
     Guid? ActiveSetId { get; }
-    IReadOnlyList<IndicatorSetItemDto> ActiveItems { get; }
+    IReadOnlyList<IndicatorSetItemDto>? ActiveItems { get; }
     event Action? Changed;
 
     /// <summary>

@@ -66,6 +66,7 @@ public static class RankingReweighter
             GeneratedUtc = baseResult.GeneratedUtc,
             UniverseLabel = baseResult.UniverseLabel,
             ModelVersion = baseResult.ModelVersion,
+            UnpricedCount = baseResult.UnpricedCount,
             Securities = ranked,
         };
     }

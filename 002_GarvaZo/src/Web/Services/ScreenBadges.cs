@@ -110,9 +110,9 @@ public static class ScreenBadges
 
             var (current, previous) = Inputs(spec.Kind, outputs);
             Favorability favorability = IndicatorEducation.Classify(spec.Kind, current, lastClose, previous);
-            // Context-only readings are neutral information, so they get no pill. Only favorable
-            // or unfavorable classes are shown.
-            if (favorability == Favorability.Context) continue;
+            // Neutral and not-applicable readings get no pill. Only favorable or unfavorable
+            // classes are shown.
+            if (favorability is not (Favorability.Bullish or Favorability.Bearish)) continue;
             badges.Add(new ScreenBadge(spec.Label, favorability));
         }
 

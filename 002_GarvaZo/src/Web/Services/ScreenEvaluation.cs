@@ -608,7 +608,7 @@ public static class ScreenEvaluator
             return _bars[index].DateUtc;
         }
 
-        public IReadOnlyList<IndicatorOutput> Outputs(IndicatorKind kind, double[] rawParams)
+        public IReadOnlyList<IndicatorOutput> Outputs(IndicatorKind kind, double[]? rawParams)
         {
             // Parameters are normalized before keying, so operands that differ only in raw
             // parameters share one computation.

@@ -202,7 +202,7 @@ public static class ScreenSerialization
         // Time operators count sessions; the right operand must be a
         // finite whole-number constant.
         if (problem == CriterionProblem.None
-            && (op is ScreenOperator.DurationGreaterThan or ScreenOperator.DurationLessThan))
+            && (op is ScreenOperator.FellFor or ScreenOperator.RoseFor))
             problem = RunLengthProblem(right);
 
         return (saved, problem);
