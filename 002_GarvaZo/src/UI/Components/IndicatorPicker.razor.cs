@@ -11,7 +11,7 @@ namespace GarvaZo.UI.Components
 {
     /// <summary>
     /// Catalog-driven indicator picker. Studies are grouped by category.
-    /// Two layouts share this component: the List layout (a button opens an
+    /// Two layouts share this component: the CompactList layout (a button opens an
     /// inline panel with the search above a listbox of studies) and the Grid
     /// layout (a search box above per-category checklists, each row shown as
     /// "[☑ name] · [−] N [+]").
@@ -38,10 +38,10 @@ namespace GarvaZo.UI.Components
         private string _normQuery = "";
 
         /// <summary>Controls the overall shape of the picker so the same
-        /// search logic serves both the List and the Grid layout without
+        /// search logic serves both the CompactList and the Grid layout without
         /// duplication.</summary>
         [Parameter]
-        public PickerLayout Layout { get; set; } = PickerLayout.List;
+        public PickerLayout Layout { get; set; } = PickerLayout.CompactList;
 
         /// <summary>Prefix for the listbox and option ids, so several pickers
         /// can coexist without clashes.</summary>
@@ -111,7 +111,7 @@ namespace GarvaZo.UI.Components
 
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
-            if (Layout == PickerLayout.List)
+            if (Layout == PickerLayout.CompactList)
             {
                 __builder.OpenElement(0, "div");
                 __builder.AddAttribute(1, "class", "pi-indi-add");
@@ -424,7 +424,7 @@ namespace GarvaZo.UI.Components
             // A null input value is treated as an empty query.
             _query = e.Value?.ToString() ?? "";
             _normQuery = IndicatorCatalog.NormalizeQuery(_query);
-            if (Layout == PickerLayout.List)
+            if (Layout == PickerLayout.CompactList)
             {
                 // Only the list layout drives _highlight/ARIA off _nav;
                 // the grid filters rows directly.
@@ -547,6 +547,4 @@ namespace GarvaZo.UI.Components
             __builder.CloseElement();
         };
     }
-
-    public enum PickerLayout { List, Grid }
 }

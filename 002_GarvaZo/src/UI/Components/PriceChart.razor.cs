@@ -755,7 +755,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
                 builder.AddContent(281, row.Lesson?.Name ?? row.Label);
                 builder.CloseElement();
                 // Neutral readings get no badge. Only Bullish and Bearish are marked.
-                if (row.Favorability != Favorability.Neutral)
+                if (row.Favorability is Favorability.Bullish or Favorability.Bearish)
                 {
                     builder.OpenElement(282, "span");
                     builder.AddAttribute(283, "class", "pi-indi-fav " + FavClass(row.Favorability));
@@ -2894,8 +2894,8 @@ public class PriceChart : ComponentBase, IAsyncDisposable
             case IndicatorKind.BollingerBands:
             case IndicatorKind.Keltner:
             case IndicatorKind.Donchian:
-            case IndicatorKind.StarcBands:
-            case IndicatorKind.MaEnvelopes:
+            case IndicatorKind.StandardErrorBands:
+            case IndicatorKind.MaEnvelope:
                 AddBand(spec, overlays, ref bandSlot,
                         upper:  IndicatorOutputs.ValuesOf(outputs, "Upper",  bars.Count),
                         middle: IndicatorOutputs.ValuesOf(outputs, "Middle", bars.Count),

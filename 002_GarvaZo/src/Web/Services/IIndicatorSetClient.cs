@@ -26,7 +26,7 @@ public interface IIndicatorSetClient
     Task<bool> UpdateAsync(
         Guid id,
         string name,
-        string description,
+        string? description,
         IReadOnlyList<IndicatorSetItemDto> items,
         CancellationToken ct = default);
 
