@@ -4,9 +4,11 @@ namespace GarvaZo.App
     {
         /// <summary>
         /// Used for AuthService and as the shared HttpClient's BaseAddress, so relative API paths
-        /// resolve against this host.
+        /// resolve against this host. The environment variable GARVAZO_API_BASE_URL, when set,
+        /// replaces the default.
         /// </summary>
-        public const string ApiBaseUrl = "https://www.stockapp.example";
+        public static string ApiBaseUrl =>
+            Environment.GetEnvironmentVariable("GARVAZO_API_BASE_URL") ?? "https://www.stockapp.example";
 
         public static global::Microsoft.Maui.Hosting.MauiApp CreateMauiApp()
         {

@@ -24,7 +24,7 @@ public sealed class IndicatorSetApiClient(HttpClient http) : IIndicatorSetClient
     {
         // The catch also absorbs cancellation, so a cancelled load returns an empty list instead
         // of throwing.
-        try { return await _http.GetFromJsonAsync<List<IndicatorSetDto>>("/api/me/indicator-sets", ct)
+        try { return await _http.GetFromJsonAsync<IndicatorSetDto[]>("/api/me/indicator-sets", ct)
                    ?? Array.Empty<IndicatorSetDto>(); }
         catch { return Array.Empty<IndicatorSetDto>(); }
     }

@@ -14,7 +14,7 @@ public sealed class PriceHistoryApiClient(HttpClient http) : IPriceHistoryServic
 
     /// <inheritdoc />
     public async Task<PriceHistory> GetHistoryAsync(string symbol, ChartRange range,
-        BarInterval interval = BarInterval.Day, CancellationToken ct = default)
+        BarInterval interval = BarInterval.Daily, CancellationToken ct = default)
     {
         // Null becomes empty and the key is normalised before it is used or returned, e.g. " msft
         // " becomes "MSFT".

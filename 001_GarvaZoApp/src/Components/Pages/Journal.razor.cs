@@ -271,10 +271,10 @@ public class Journal : ComponentBase, IDisposable
 
     private static string HorizonLabel(ThesisHorizon h) => h switch
     {
-        ThesisHorizon.Short => "Under 1 year",
-        ThesisHorizon.Medium => "1–3 years",
-        ThesisHorizon.Long => "3–5 years",
-        ThesisHorizon.Core => "5+ years",
+        ThesisHorizon.Under1Yr => "Under 1 year",
+        ThesisHorizon.OneToThreeYr => "1–3 years",
+        ThesisHorizon.ThreeToFiveYr => "3–5 years",
+        ThesisHorizon.FivePlusYr => "5+ years",
         _ => "Not specified",
     };
 

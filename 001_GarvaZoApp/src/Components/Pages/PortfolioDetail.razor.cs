@@ -51,7 +51,7 @@ public class PortfolioDetail : ComponentBase, IDisposable
     private string? _jExpected;
     private string? _jRisks;
     private string? _jFalsifier;
-    private ThesisHorizon _jHorizon = ThesisHorizon.NotSpecified;
+    private ThesisHorizon _jHorizon = ThesisHorizon.Unspecified;
     /// <summary>
     /// The default confidence must lie within the slider's 1–5 range. ResetForm restores this same
     /// value.
@@ -64,11 +64,11 @@ public class PortfolioDetail : ComponentBase, IDisposable
 
     private static readonly (ThesisHorizon Value, string Label)[] HorizonOptions =
     {
-        (ThesisHorizon.NotSpecified, "Not specified"),
-        (ThesisHorizon.UnderOneYear, "Under 1 year"),
-        (ThesisHorizon.OneToThreeYears, "1–3 years"),
-        (ThesisHorizon.ThreeToFiveYears, "3–5 years"),
-        (ThesisHorizon.FivePlusYears, "5+ years"),
+        (ThesisHorizon.Unspecified, "Not specified"),
+        (ThesisHorizon.Under1Yr, "Under 1 year"),
+        (ThesisHorizon.OneToThreeYr, "1–3 years"),
+        (ThesisHorizon.ThreeToFiveYr, "3–5 years"),
+        (ThesisHorizon.FivePlusYr, "5+ years"),
     };
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -805,7 +805,7 @@ public class PortfolioDetail : ComponentBase, IDisposable
         // These resets must match the field initializers. The type and the trade date are
         // deliberately kept, so several similar trades can be entered in a row.
         _jReason = _jExpected = _jRisks = _jFalsifier = null;
-        _jHorizon = ThesisHorizon.NotSpecified;
+        _jHorizon = ThesisHorizon.Unspecified;
         _jConfidence = 3;
     }
 
