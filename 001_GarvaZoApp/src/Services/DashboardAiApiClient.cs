@@ -19,7 +19,7 @@ public sealed class DashboardAiApiClient(HttpClient http)
         catch { return null; }
     }
 
-    /// <summary>Generate today's briefing; null on failure (429 past the daily quota included).</summary>
+    /// <summary>Generate today's briefing; null on failure.</summary>
     public Task<AiGenerationDto?> GenerateBriefingAsync(CancellationToken ct = default)
         => GenerateAsync("/api/dashboard/ai/briefing", ct);
 
