@@ -65,12 +65,13 @@ public static class Analytics
             };
             if (quote is not null)
             {
-                h.LastPrice = quote.LastPrice;
-                h.MarketValue = Money(qty * quote.LastPrice);
+                var s = quote.Security;
+                h.LastPrice = s.LastPrice;
+                h.MarketValue = Money(qty * s.LastPrice);
                 h.GainLoss = h.MarketValue - h.CostBasis;
                 h.GainLossPct = cost == 0 ? 0 : Frac(h.GainLoss / Math.Abs(cost));
-                h.DayChangePct = Frac(quote.DayChangePct);
-                dayChange += qty * (quote.LastPrice - quote.PreviousClose);
+                h.DayChangePct = Frac(s.DayChangePct);
+                dayChange += qty * s.DayChange;
                 quotedCost += Math.Abs(cost);
                 if (qty > 0) annualDividends += h.MarketValue * (quote.Listing.Snapshot.DividendYield ?? 0);
             }
@@ -172,7 +173,7 @@ public static class Analytics
     public static PortfolioFundamentalsDto Blend(IReadOnlyCollection<TransactionDto> txns, MarketData market)
     {
         var rows = Positions(txns).Where(p => p.Quantity > 0)
-            .Select(p => market.QuoteOf(p.Symbol) is { } q ? (Listing: q.Listing, Value: p.Quantity * q.LastPrice) : default)
+            .Select(p => market.QuoteOf(p.Symbol) is { } q ? (Listing: q.Listing, Value: p.Quantity * q.Security.LastPrice) : default)
             .Where(r => r.Listing is not null).ToList();
         var equity = rows.Sum(r => r.Value);
         var result = new PortfolioFundamentalsDto { EquityValue = Money(equity) };
@@ -251,7 +252,7 @@ public static class Analytics
         sb.Append($"Confidence was {j.Confidence}/5");
         sb.Append(j.ReviewOnUtc is { } r ? $", with a first review due {r:MMM d, yyyy}. " : ". ");
         if (quote is not null)
-            sb.Append($"{quote.Listing.Symbol} last closed at {Format.Money(quote.LastPrice)} ({Format.SignedPct(quote.DayChangePct)} on the session).");
+            sb.Append($"{quote.Security.Symbol} last closed at {Format.Money(quote.Security.LastPrice)} ({Format.SignedPct(quote.Security.DayChangePct)} on the session).");
         return sb.ToString().TrimEnd();
     }
 

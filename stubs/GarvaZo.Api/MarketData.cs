@@ -17,11 +17,8 @@ public sealed record Listing(
     long AvgVolume, double Volatility, FundamentalsSnapshot Snapshot, FinancialStatements Statements,
     IReadOnlyDictionary<string, decimal>? SectorWeights);
 
-/// <summary>A priced listing: the last two closes of its bars.</summary>
-public sealed record Quote(Listing Listing, decimal LastPrice, decimal PreviousClose)
-{
-    public decimal DayChangePct => PreviousClose == 0 ? 0 : (LastPrice - PreviousClose) / PreviousClose;
-}
+/// <summary>A priced listing: its Security, quoted at the last two closes of its bars.</summary>
+public sealed record Quote(Listing Listing, Security Security);
 
 public sealed class MarketData
 {
@@ -144,16 +141,14 @@ public sealed class MarketData
     {
         if (Find(symbol) is not { } l) return null;
         var bars = Bars(l);
-        return bars.Count < 2 ? null : new Quote(l, bars[^1].Close, bars[^2].Close);
+        return bars.Count < 2 ? null : new Quote(l, new Security
+        {
+            Symbol = l.Symbol, Name = l.Name, AssetType = l.AssetType, Sector = l.Sector,
+            LastPrice = bars[^1].Close, PreviousClose = bars[^2].Close,
+            PeRatio = l.Snapshot.TrailingPe, MarketCap = l.Snapshot.MarketCap,
+            DividendYield = l.Snapshot.DividendYield, UpdatedUtc = bars[^1].DateUtc,
+        });
     }
-
-    public Security ToSecurity(Quote q) => new()
-    {
-        Symbol = q.Listing.Symbol, Name = q.Listing.Name, AssetType = q.Listing.AssetType, Sector = q.Listing.Sector,
-        LastPrice = q.LastPrice, PreviousClose = q.PreviousClose,
-        PeRatio = q.Listing.Snapshot.TrailingPe, MarketCap = q.Listing.Snapshot.MarketCap,
-        DividendYield = q.Listing.Snapshot.DividendYield, UpdatedUtc = Bars(q.Listing)[^1].DateUtc,
-    };
 
     public static string AssetLabel(AssetType t) => t switch
     {
@@ -203,9 +198,9 @@ public sealed class MarketData
     {
         ["Trailing P/E"] = (q => q.Listing.Snapshot.TrailingPe is > 0 ? q.Listing.Snapshot.TrailingPe : null, v => Format.Ratio(v)),
         ["Dividend yield"] = (q => q.Listing.Snapshot.DividendYield, Format.Pct),
-        ["Last vs. previous close"] = (q => q.DayChangePct, Format.SignedPct),
+        ["Last vs. previous close"] = (q => q.Security.DayChangePct, Format.SignedPct),
         ["Market capitalization"] = (q => q.Listing.Snapshot.MarketCap, v => "$" + Format.MoneyShort(v)),
-        ["Absolute session move"] = (q => Math.Abs(q.DayChangePct), Format.Pct),
+        ["Absolute session move"] = (q => Math.Abs(q.Security.DayChangePct), Format.Pct),
         ["Return on equity"] = (q => q.Listing.Snapshot.ReturnOnEquity, Format.Pct),
         ["Debt-to-equity"] = (q => q.Listing.Snapshot.DebtToEquity, v => Format.Ratio(v)),
         ["Revenue growth"] = (q => q.Listing.Snapshot.RevenueGrowth, Format.SignedPct),
@@ -223,7 +218,7 @@ public sealed class MarketData
         var members = Listings.Where(l => includes(l.AssetType)).ToList();
         var priced = members.Select(l => QuoteOf(l.Symbol)).OfType<Quote>().ToList();
 
-        var rows = priced.Select(q => new RankedSecurity { Security = ToSecurity(q) }).ToList();
+        var rows = priced.Select(q => new RankedSecurity { Security = q.Security }).ToList();
         foreach (var def in RankingModel.Factors)
         {
             var input = Inputs.TryGetValue(def.InputField, out var i) ? i
@@ -284,11 +279,12 @@ public sealed class MarketData
         return sb.ToString();
     }
 
-    public static string Report(RankingResult result, IReadOnlyDictionary<RankingFactor, double> weights)
+    public static string Report(RankingResult result)
     {
         static string H(string? s) => WebUtility.HtmlEncode(s ?? "");
-        var total = RankingWeights.Order.Sum(f => weights.TryGetValue(f, out var w) && w > 0 ? w : 0);
-        double Share(RankingFactor f) => total > 0 ? (weights.TryGetValue(f, out var w) && w > 0 ? w : 0) / total : 1d / RankingWeights.Order.Count;
+        // The weights RankingReweighter applied, as every row carries them.
+        double Share(RankingFactor f) =>
+            result.Securities.FirstOrDefault()?.Factors.FirstOrDefault(x => x.Factor == f)?.Weight ?? RankingModel.WeightOf(f);
         string Name(RankingFactor f) => RankingModel.Factors.First(d => d.Factor == f).Name;
 
         var sb = new StringBuilder();

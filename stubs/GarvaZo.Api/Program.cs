@@ -81,7 +81,7 @@ app.MapGet("/rankings/export.csv", (string? universe, string? w) =>
 
 app.MapGet("/rankings/report", (string? universe, string? w) =>
     Reweighted(universe, w) is { } r
-        ? Results.File(System.Text.Encoding.UTF8.GetBytes(MarketData.Report(r.Result, RankingWeights.Parse(w))), "text/html; charset=utf-8",
+        ? Results.File(System.Text.Encoding.UTF8.GetBytes(MarketData.Report(r.Result)), "text/html; charset=utf-8",
             $"garvazo-rankings-report-{r.Key}-{r.Result.GeneratedUtc:yyyyMMdd}.html")
         : Problem("universe must be all, stock or etf."));
 
@@ -97,7 +97,6 @@ app.MapPut("/api/me/ranking-prefs", (HttpContext ctx, RankingPrefsDto body) =>
 {
     var universe = Clean(body.Universe)?.ToLowerInvariant();
     if (universe is not null && !MarketData.Universes.ContainsKey(universe)) return Problem("universe must be all, stock or etf.");
-    if (body.Weights is { Length: > 200 }) return Problem("weights is too long.");
     var me = Me(ctx);
     lock (me.Gate) me.Prefs = new RankingPrefsDto { Weights = Clean(body.Weights), Universe = universe };
     return Results.Ok(me.Prefs);
@@ -105,7 +104,6 @@ app.MapPut("/api/me/ranking-prefs", (HttpContext ctx, RankingPrefsDto body) =>
 
 static string? SetProblem(SaveIndicatorSetRequest body) =>
     string.IsNullOrWhiteSpace(body.Name) ? "A name is required."
-    : body.Name.Trim().Length > 100 ? "The name must be 100 characters or fewer."
     : (body.Items?.Count ?? 0) > IndicatorSetSerialization.MaxIndicators ? $"A set can hold up to {IndicatorSetSerialization.MaxIndicators} indicators."
     : null;
 
@@ -183,7 +181,6 @@ app.MapGet("/api/portfolios", (HttpContext ctx) =>
 app.MapPost("/api/portfolios", (HttpContext ctx, CreatePortfolioRequest body) =>
 {
     if (Clean(body.Name) is not { } name) return Problem("A name is required.");
-    if (name.Length > 100) return Problem("The name must be 100 characters or fewer.");
     var me = Me(ctx);
     var p = new Portfolio { Name = name, Description = Clean(body.Description) };
     lock (me.Gate) me.Portfolios.Add(p);
@@ -329,9 +326,7 @@ app.MapPost("/api/dashboard/ai/review", (HttpContext ctx) =>
 app.MapPost("/api/charts/explain", (HttpContext ctx, ChartExplainRequest body) =>
 {
     if (string.IsNullOrWhiteSpace(body.Symbol)) return Problem("symbol is required.");
-    if (body.Indicators is not { Count: > 0 } indicators) return Problem("No indicator readings to explain.");
-    indicators.RemoveAll(i => i is null);
-    foreach (var i in indicators) { i.Name ??= ""; i.Reading ??= ""; }
+    if (body.Indicators is not { Count: > 0 }) return Problem("No indicator readings to explain.");
     var me = Me(ctx);
     lock (me.Gate)
     {
@@ -375,7 +370,7 @@ List<WatchlistDto> Priced(IEnumerable<WatchlistDto> lists) => lists.Select(w => 
 {
     Id = w.Id, Name = w.Name,
     Items = w.Items.Select(i => market.QuoteOf(i.Symbol) is { } q
-        ? new WatchlistItemDto { Id = i.Id, Symbol = i.Symbol, Notes = i.Notes, LastPrice = q.LastPrice, DayChangePct = Math.Round(q.DayChangePct, 6) }
+        ? new WatchlistItemDto { Id = i.Id, Symbol = i.Symbol, Notes = i.Notes, LastPrice = q.Security.LastPrice, DayChangePct = Math.Round(q.Security.DayChangePct, 6) }
         : new WatchlistItemDto { Id = i.Id, Symbol = i.Symbol, Notes = i.Notes }).ToList(),
 }).ToList();
 
@@ -388,7 +383,6 @@ app.MapGet("/api/watchlists", (HttpContext ctx) =>
 app.MapPost("/api/watchlists", (HttpContext ctx, CreateWatchlistRequest body) =>
 {
     if (Clean(body.Name) is not { } name) return Problem("A name is required.");
-    if (name.Length > 100) return Problem("The name must be 100 characters or fewer.");
     var me = Me(ctx);
     var list = new WatchlistDto { Id = Guid.NewGuid(), Name = name };
     lock (me.Gate) me.Watchlists.Add(list);
@@ -404,8 +398,6 @@ app.MapDelete("/api/watchlists/{id:guid}", (HttpContext ctx, Guid id) =>
 app.MapPost("/api/watchlists/{id:guid}/items", (HttpContext ctx, Guid id, AddWatchlistItemRequest body) =>
 {
     if (Clean(body.Symbol)?.ToUpperInvariant() is not { } symbol) return Problem("Symbol is required.");
-    if (symbol.Length > TransactionInputValidator.MaxSymbolLength)
-        return Problem($"Symbol must be {TransactionInputValidator.MaxSymbolLength} characters or fewer.");
     if (market.Find(symbol) is null) return Problem($"{symbol} is not a covered symbol.");
     var me = Me(ctx);
     lock (me.Gate)
@@ -429,5 +421,5 @@ app.Run();
 /// <summary>The /login body.</summary>
 internal sealed record LoginRequest(string? Email, string? Password);
 
-/// <summary>Lets an in-process host (e.g. WebApplicationFactory in tests) name this program.</summary>
+/// <summary>Public so the tests can name this program's assembly and start it in-process.</summary>
 public partial class Program;

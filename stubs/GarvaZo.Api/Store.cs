@@ -4,7 +4,6 @@
 // unpaid: PlanState.Free) and its daily AI usage meter (limit from PlanEntitlement.Limit).
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using System.Text;
 using GarvaZo.Web;
 using GarvaZo.Web.Models;
 
@@ -74,9 +73,7 @@ public sealed class Store(StandInSettings settings)
     public TokenResponse? Login(string? email, string? password)
     {
         var account = settings.Accounts.FirstOrDefault(a => string.Equals(a.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
-        if (account is null || password is null || !account.Confirmed
-            || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(account.Password), Encoding.UTF8.GetBytes(password)))
-            return null;
+        if (account is null || !account.Confirmed || account.Password != password) return null;
         var token = NewToken();
         _tokens[token] = (account.Email, DateTime.UtcNow.AddSeconds(settings.TokenLifetimeSeconds));
         // No refresh route is served (API.md lists none), so the refresh token is only handed out.

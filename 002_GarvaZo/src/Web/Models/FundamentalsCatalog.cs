@@ -89,7 +89,8 @@ public static class FundamentalsCatalog
         return _byMetric.TryGetValue(metric, out var info) ? info : null;
     }
 
-    private sealed record SearchMeta(
+    /// <summary>A catalogue entry's search forms; IndicatorCatalog searches the same way.</summary>
+    internal sealed record SearchMeta(
         string NameLower,
         string NameCollapsed,
         string[] AliasesLower,
@@ -108,15 +109,16 @@ public static class FundamentalsCatalog
 
     public static string NormalizeQuery(string? query) => (query ?? string.Empty).Trim().ToLowerInvariant();
 
-    private static string Collapse(string s)
+    internal static string Collapse(string s)
     {
         var chars = s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray();
         return new string(chars);
     }
 
-    private static int Score(FundamentalMetricInfo info, string q, string qc)
+    private static int Score(FundamentalMetricInfo info, string q, string qc) => Score(_search[info.Metric], q, qc);
+
+    internal static int Score(SearchMeta meta, string q, string qc)
     {
-        var meta = _search[info.Metric];
 
         // Ranks: 0 name prefix, 1 alias prefix, 2 name substring, 3 alias substring or
         // punctuation-free match; -1 means no match. Lower is better.

@@ -231,51 +231,23 @@ public static class IndicatorCatalog
         _ => [kind.ToString()],
     };
 
-    private sealed record SearchMeta(string NameLower, string NameCollapsed, string[] AliasesLower, string[] AliasesCollapsed);
-
-    /// <summary>
-    /// Lowercased and collapsed forms are computed once here so Score does no per-call string
-    /// allocation for catalogue names.
-    /// </summary>
-    private static readonly IReadOnlyDictionary<IndicatorKind, SearchMeta> _search =
-        _all.ToDictionary(i => i.Kind, i => new SearchMeta(
+    /// <summary>Searched as FundamentalsCatalog searches its metrics.</summary>
+    private static readonly IReadOnlyDictionary<IndicatorKind, FundamentalsCatalog.SearchMeta> _search =
+        _all.ToDictionary(i => i.Kind, i => new FundamentalsCatalog.SearchMeta(
             i.Name.ToLowerInvariant(),
-            Collapse(i.Name),
+            FundamentalsCatalog.Collapse(i.Name),
             i.AliasList.Select(a => a.ToLowerInvariant()).ToArray(),
-            i.AliasList.Select(Collapse).ToArray()));
+            i.AliasList.Select(FundamentalsCatalog.Collapse).ToArray()));
 
-    public static string NormalizeQuery(string? query) => (query ?? string.Empty).Trim().ToLowerInvariant();
+    public static string NormalizeQuery(string? query) => FundamentalsCatalog.NormalizeQuery(query);
 
-    private static string Collapse(string s) => new(s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
-
-    private static int Score(IndicatorInfo info, string q, string qc)
-    {
-        var meta = _search[info.Kind];
-
-        // Ranks: 0 name prefix, 1 alias prefix, 2 name substring, 3 alias substring or
-        // punctuation-free match; -1 means no match. Lower is better.
-        if (meta.NameLower.StartsWith(q, StringComparison.Ordinal)) return 0;
-        if (meta.AliasesLower.Any(a => a.StartsWith(q, StringComparison.Ordinal))) return 1;
-        if (meta.NameLower.Contains(q, StringComparison.Ordinal)) return 2;
-        if (meta.AliasesLower.Any(a => a.Contains(q, StringComparison.Ordinal))) return 3;
-
-        // An empty collapsed query would be contained in every string, so it is skipped; "stochrsi"
-        // still finds "Stoch RSI" and "williamsr" finds "Williams %R".
-        if (qc.Length > 0 &&
-            (meta.NameCollapsed.Contains(qc, StringComparison.Ordinal) ||
-             meta.AliasesCollapsed.Any(a => a.Contains(qc, StringComparison.Ordinal))))
-        {
-            return 3;
-        }
-
-        return -1;
-    }
+    private static int Score(IndicatorInfo info, string q, string qc) => FundamentalsCatalog.Score(_search[info.Kind], q, qc);
 
     /// <summary>True when the query is empty or matches the name or an alias.</summary>
     public static bool Matches(IndicatorInfo info, string? normalizedQuery)
     {
         var q = NormalizeQuery(normalizedQuery);
-        return q.Length == 0 || Score(info, q, Collapse(q)) >= 0;
+        return q.Length == 0 || Score(info, q, FundamentalsCatalog.Collapse(q)) >= 0;
     }
 
     /// <summary>
@@ -286,7 +258,7 @@ public static class IndicatorCatalog
     {
         var q = NormalizeQuery(rawQuery);
         if (q.Length == 0) return _all;
-        var qc = Collapse(q);
+        var qc = FundamentalsCatalog.Collapse(q);
 
         var scored = new List<(int Rank, int Order, IndicatorInfo Info)>();
         for (var idx = 0; idx < _all.Count; idx++)
