@@ -1,5 +1,5 @@
 // Stands in for the GarvaZo website's API, which the app calls and which is not in this repository
-// (shared/API.md is the contract). Serves exactly the routes of API.md on 127.0.0.1 only:
+// (shared/API.md is the contract). Serves exactly the routes of API.md, on 127.0.0.1 by default:
 //   dotnet run --project stubs/GarvaZo.Api -- --urls http://127.0.0.1:5057
 // State lives in memory (Store.cs), market data comes from market-data.json (MarketData.cs), the
 // portfolio analytics and the AI stand-in are in Analytics.cs.
@@ -9,12 +9,8 @@ using GarvaZo.Web.Services;
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 
-// Loopback only: --urls (or ASPNETCORE_URLS) may pick the port, never another address.
-var urls = builder.Configuration["urls"];
-var url = string.IsNullOrWhiteSpace(urls) ? "http://127.0.0.1:5057" : urls.Trim();
-if (url.Contains(';') || !Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme != "http" || uri.Host != "127.0.0.1")
-    throw new InvalidOperationException($"The API stand-in binds only to http://127.0.0.1:<port>; got '{url}'.");
-builder.WebHost.UseUrls($"http://127.0.0.1:{uri.Port}");
+// --urls (or ASPNETCORE_URLS) picks where it listens; http://127.0.0.1:5057 by default.
+if (string.IsNullOrWhiteSpace(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:5057");
 
 var settings = builder.Configuration.GetSection("StandIn").Get<StandInSettings>() ?? new StandInSettings();
 var store = new Store(settings);
@@ -192,7 +188,7 @@ app.MapGet("/api/portfolios/{id:guid}", (HttpContext ctx, Guid id) =>
     var me = Me(ctx);
     lock (me.Gate)
     {
-        if (me.Portfolios.FirstOrDefault(p => p.Id == id) is not { } p) return Results.NotFound();
+        if (me.FindPortfolio(id) is not { } p) return Results.NotFound();
         return Results.Ok(new PortfolioDetailDto
         {
             Id = p.Id, Name = p.Name, Description = p.Description, CreatedUtc = p.CreatedUtc,
@@ -211,7 +207,7 @@ app.MapGet("/api/portfolios/{id:guid}/summary", (HttpContext ctx, Guid id) =>
 {
     var me = Me(ctx);
     lock (me.Gate)
-        return me.Portfolios.FirstOrDefault(p => p.Id == id) is { } p
+        return me.FindPortfolio(id) is { } p
             ? Results.Ok(Analytics.Summarize(p.Transactions.ToList(), market))
             : Results.NotFound();
 });
@@ -231,7 +227,7 @@ app.MapPost("/api/portfolios/{id:guid}/transactions", (HttpContext ctx, Guid id,
     };
     lock (me.Gate)
     {
-        if (me.Portfolios.FirstOrDefault(p => p.Id == id) is not { } p) return Results.NotFound();
+        if (me.FindPortfolio(id) is not { } p) return Results.NotFound();
         p.Transactions.Add(txn);
         if (withJournal)
         {
@@ -259,7 +255,7 @@ app.MapPost("/api/portfolios/{id:guid}/review", (HttpContext ctx, Guid id) =>
     var me = Me(ctx);
     lock (me.Gate)
     {
-        if (me.Portfolios.FirstOrDefault(p => p.Id == id) is not { } p) return Results.NotFound();
+        if (me.FindPortfolio(id) is not { } p) return Results.NotFound();
         if (!store.TrySpend(me)) return Results.Ok(new AiGenerationDto { Generated = false, Usage = store.Usage(me) });
         var txns = p.Transactions.ToList();
         var text = Analytics.Review($"Portfolio “{p.Name}”", Analytics.Summarize(txns, market), Analytics.Blend(txns, market));
@@ -317,7 +313,7 @@ app.MapPost("/api/dashboard/ai/review", (HttpContext ctx) =>
     {
         if (!store.TrySpend(me)) return new AiGenerationDto { Generated = false, Usage = store.Usage(me) };
         var txns = me.AllTransactions.ToList();
-        me.ReviewText = Analytics.Review("Your portfolios together", Analytics.Summarize(txns, market), Analytics.Blend(txns, market));
+        me.ReviewText = Analytics.Review("Your combined portfolio", Analytics.Summarize(txns, market), Analytics.Blend(txns, market));
         me.ReviewUtc = DateTime.UtcNow;
         return new AiGenerationDto { Generated = true, Text = me.ReviewText, Usage = store.Usage(me) };
     }

@@ -62,6 +62,8 @@ public sealed class UserState(string email)
     public int AiUsed { get; set; }
 
     public IEnumerable<TransactionDto> AllTransactions => Portfolios.SelectMany(p => p.Transactions);
+
+    public Portfolio? FindPortfolio(Guid id) => Portfolios.FirstOrDefault(p => p.Id == id);
 }
 
 public sealed class Store(StandInSettings settings)

@@ -9,20 +9,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 
-// Where the app is served: --urls URL (or --urls=URL), else GARVAZO_APP_URL, else the default.
-var url = Environment.GetEnvironmentVariable("GARVAZO_APP_URL") is { Length: > 0 } fromEnv ? fromEnv : "http://127.0.0.1:5080/";
-for (var i = 0; i < args.Length; i++)
-{
-    if (args[i] == "--urls" && i + 1 < args.Length) url = args[++i];
-    else if (args[i].StartsWith("--urls=", StringComparison.Ordinal)) url = args[i]["--urls=".Length..];
-}
-var baseUri = new Uri(url.Split(';')[0].TrimEnd('/') + "/");
-if (baseUri.IsLoopback && baseUri.Host == "localhost") baseUri = new UriBuilder(baseUri) { Host = "127.0.0.1" }.Uri;
-if (baseUri.Scheme != "http" || !IPAddress.TryParse(baseUri.Host, out var address) || !IPAddress.IsLoopback(address))
-{
-    Console.Error.WriteLine($"Expected an http://127.0.0.1:PORT/ URL, got {url}.");
-    return 2;
-}
+// Where the app is served: --urls URL, else http://127.0.0.1:5080/.
+var url = "http://127.0.0.1:5080/";
+for (var i = 0; i + 1 < args.Length; i++)
+    if (args[i] == "--urls") url = args[++i];
+var baseUri = new Uri(url.TrimEnd('/') + "/");
 
 EssentialsStandIns.Install();
 
@@ -43,7 +34,7 @@ try
 }
 catch (HttpListenerException e)
 {
-    Console.Error.WriteLine($"Cannot listen on {baseUri}: {e.Message}. Pick another port with --urls or GARVAZO_APP_URL.");
+    Console.Error.WriteLine($"Cannot listen on {baseUri}: {e.Message}. Pick another port with --urls.");
     return 1;
 }
 await using (server)

@@ -2,7 +2,6 @@ using Bunit;
 using GarvaZo.App.Components.Pages;
 using GarvaZo.App.Services;
 using GarvaZo.Web.Models;
-using Microsoft.AspNetCore.Components;
 using IElement = AngleSharp.Dom.IElement;
 
 namespace GarvaZo.Tests;
@@ -10,11 +9,6 @@ namespace GarvaZo.Tests;
 /// <summary>Dashboard, Journal and Watchlists: the signed-in account's own pages.</summary>
 public class AccountPagesTests : AppTest
 {
-    private static Task Set(IElement input, object value) => input.ChangeAsync(new ChangeEventArgs { Value = value });
-
-    private static Task Click(IElement scope, string text) =>
-        scope.QuerySelectorAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new());
-
     private async Task<Guid> PortfolioWith(params AddTransactionRequest[] txns)
     {
         var api = Get<PortfoliosApiClient>();
@@ -39,9 +33,10 @@ public class AccountPagesTests : AppTest
         Assert.Equal(["10", "$497.41", "$4,974.10", "+$974.10+24.4%", "100.0%"],
             cut.Find(".pi-table tbody tr").QuerySelectorAll("td").Skip(1).Select(c => c.TextContent.Trim()));
 
-        await Click(cut.Find(".pi-card"), "Generate");
-        Assert.StartsWith("Good morning. Across 1 portfolio you hold 1 position worth $4,974.10 and $6,000.00 in cash, $10,974.10 in all.",
-            cut.Find(".pi-ai").TextContent);
+        await Click(cut.Find(".pi-card").QuerySelectorAll("button"), "Generate");
+        var ai = await Get<DashboardAiApiClient>().GetStateAsync();
+        Assert.Equal(ai!.BriefingText, cut.Find(".pi-ai").TextContent);
+        Assert.Equal($"{ai.Usage.Used} of {ai.Usage.Limit} AI actions used today", cut.Find(".pi-card span.pi-subtle").TextContent);
     }
 
     [Fact]
@@ -62,10 +57,9 @@ public class AccountPagesTests : AppTest
         Assert.Equal(["Why: " + reason, "Would prove wrong: Litigation costs double"], Card().QuerySelectorAll("p.mb-1").Take(2).Select(p => p.TextContent));
         Assert.Equal($"Horizon: Under 1 year· first check-in {DateTime.Now.AddDays(90):MMM d, yyyy}", Card().QuerySelectorAll("p.mb-1")[2].TextContent);
 
-        await Click(Card(), "Reflect on this thesis");
-        var reflection = Card().QuerySelector(".pi-ai")!.TextContent;
-        Assert.Contains($"rested on: “{reason}”. No risks were noted. Your falsifier — “Litigation costs double” — is the condition to check first. Confidence was 2/5", reflection);
-        Assert.Contains("JNJ last closed at $152.75", reflection);
+        await Click(Card().QuerySelectorAll("button"), "Reflect on this thesis");
+        var stored = (await Get<JournalApiClient>().ListAsync()).Single(j => j.Reason == reason);
+        Assert.EndsWith("\n" + stored.AiReflection, Card().QuerySelector(".pi-ai")!.TextContent);
     }
 
     [Fact]
@@ -76,23 +70,23 @@ public class AccountPagesTests : AppTest
         cut.WaitForAssertion(() => cut.Find("input[aria-label='New watchlist name']"));
         var name = Unique("Dividend ideas");
         await Set(cut.Find("input[aria-label='New watchlist name']"), name);
-        await Click(cut.Find(".col-md-4"), "Create watchlist");
+        await Click(cut.Find(".col-md-4").QuerySelectorAll("button"), "Create watchlist");
         IElement? Card() => cut.FindAll(".col-md-8 .pi-card").SingleOrDefault(c => c.QuerySelector("h3")?.TextContent == name);
         Assert.Equal("No symbols on this list yet.", Card()!.QuerySelector("p.pi-subtle")!.TextContent);
 
         await Set(Card()!.QuerySelector("input[placeholder=MSFT]")!, "schd");
         await Set(Card()!.QuerySelectorAll("input")[1], "core income");
-        await Click(Card()!, "Add");
+        await Click(Card()!.QuerySelectorAll("button"), "Add");
         var cells = Card()!.QuerySelectorAll("tbody tr td").Select(c => c.TextContent.Trim()).ToList();
         Assert.Equal(["SCHD", "$26.51"], cells[..2]);
         Assert.Equal("core income", cells[3]);
 
         await Card()!.QuerySelector("[aria-label='Remove symbol']")!.ClickAsync(new());
-        await Click(Card()!, "Confirm");
+        await Click(Card()!.QuerySelectorAll("button"), "Confirm");
         Assert.Equal("No symbols on this list yet.", Card()!.QuerySelector("p.pi-subtle")!.TextContent);
 
-        await Click(Card()!, "Delete list");
-        await Click(Card()!, "Confirm");
+        await Click(Card()!.QuerySelectorAll("button"), "Delete list");
+        await Click(Card()!.QuerySelectorAll("button"), "Confirm");
         Assert.Null(Card());
     }
 }

@@ -5,6 +5,7 @@ using GarvaZo.App.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Hosting;
+using IElement = AngleSharp.Dom.IElement;
 
 namespace GarvaZo.Tests;
 
@@ -65,6 +66,12 @@ public abstract class AppTest : IAsyncLifetime
     protected T Get<T>() where T : notnull => _scope.ServiceProvider.GetRequiredService<T>();
 
     protected static string Unique(string name) => $"{name} {Guid.NewGuid():N}"[..(name.Length + 9)];
+
+    protected static Task Set(IElement input, object value) => input.ChangeAsync(new ChangeEventArgs { Value = value });
+
+    /// <summary>Clicks the first of <paramref name="buttons"/> whose text is <paramref name="text"/>.</summary>
+    protected static Task Click(IEnumerable<IElement> buttons, string text) =>
+        buttons.First(b => b.TextContent.Trim() == text).ClickAsync(new());
 
     protected async Task SignInAsync() => Assert.True(await Get<AuthService>().LoginAsync(Email, Password));
 

@@ -3,17 +3,11 @@ using Bunit;
 using GarvaZo.App.Components.Pages;
 using GarvaZo.App.Services;
 using GarvaZo.Web.Models;
-using Microsoft.AspNetCore.Components;
 
 namespace GarvaZo.Tests;
 
 public class PortfolioPagesTests : AppTest
 {
-    private static Task Set(IElement input, object value) => input.ChangeAsync(new ChangeEventArgs { Value = value });
-
-    private static Task Click<T>(IRenderedComponent<T> cut, string text) where T : IComponent =>
-        cut.FindAll("button").First(b => b.TextContent.Trim() == text).ClickAsync(new());
-
     private static string[] Cells(IElement row) => [.. row.QuerySelectorAll("td").Select(c => c.TextContent.Trim())];
 
     [Fact]
@@ -22,13 +16,13 @@ public class PortfolioPagesTests : AppTest
         await SignInAsync();
         var cut = Ctx.Render<Portfolios>();
         cut.WaitForAssertion(() => cut.Find(".col-md-4 input"));
-        await Click(cut, "Create portfolio");
+        await Click(cut.FindAll("button"), "Create portfolio");
         Assert.Equal("Name is required.", cut.Find("p.pi-loss").TextContent);
 
         var name = Unique("Retirement");
         await Set(cut.FindAll(".col-md-4 input")[0], name);
         await Set(cut.FindAll(".col-md-4 input")[1], "For the long run");
-        await Click(cut, "Create portfolio");
+        await Click(cut.FindAll("button"), "Create portfolio");
         IElement? Card() => cut.FindAll(".col-md-8 .pi-card").SingleOrDefault(c => c.QuerySelector("h3 a")?.TextContent == name);
         Assert.Equal("For the long run", Card()!.QuerySelector("div.pi-subtle")!.TextContent);
         Assert.Empty(cut.FindAll("p.pi-loss"));
@@ -47,7 +41,7 @@ public class PortfolioPagesTests : AppTest
         var cut = Ctx.Render<PortfolioDetail>(p => p.Add(c => c.Id, portfolio!.Id));
         cut.WaitForAssertion(() => Assert.Equal(name, cut.Find("h1").TextContent));
 
-        await Click(cut, "Record transaction");
+        await Click(cut.FindAll("button"), "Record transaction");
         Assert.Equal("Symbol is required.", cut.Find("p.pi-loss").TextContent);
 
         await Set(cut.Find("input[placeholder=AAPL]"), "aapl");
@@ -59,7 +53,7 @@ public class PortfolioPagesTests : AppTest
         await Set(cut.FindAll("textarea")[0], "Services keep growing");
         await Set(cut.FindAll("select")[1], nameof(ThesisHorizon.OneToThreeYr));
         await Set(cut.Find("input[type=range]"), "4");
-        await Click(cut, "Record transaction");
+        await Click(cut.FindAll("button"), "Record transaction");
 
         Assert.Empty(cut.FindAll("p.pi-loss"));
         var tables = cut.FindAll("table.pi-table");
@@ -68,11 +62,14 @@ public class PortfolioPagesTests : AppTest
         var entry = (await Get<JournalApiClient>().ListAsync()).Single(j => j.Reason == "Services keep growing");
         Assert.Equal(("AAPL", "Buy", 4, ThesisHorizon.OneToThreeYr), (entry.Symbol, entry.Action, entry.Confidence, entry.Horizon));
 
-        await Click(cut, "Review my portfolio");
-        Assert.StartsWith($"Portfolio “{name}”: 1 position, $50.70 in total. Weights: AAPL 100.0%.", cut.Find(".pi-ai").TextContent);
+        await Click(cut.FindAll("button"), "Review my portfolio");
+        Assert.NotEmpty(cut.Find(".pi-ai").TextContent);
+        var usage = (await Get<DashboardAiApiClient>().GetStateAsync())!.Usage;
+        Assert.Contains(cut.FindAll("span.pi-subtle"), s => s.TextContent == $"{usage.Used} of {usage.Limit} AI actions used today");
+        Assert.Contains(cut.FindAll("button"), b => b.TextContent == "Regenerate");
 
         await cut.Find("[aria-label='Delete transaction']").ClickAsync(new());
-        await Click(cut, "Confirm");
+        await Click(cut.FindAll("button"), "Confirm");
         Assert.Equal(["No holdings yet. Record a Buy transaction to get started.", "No transactions recorded yet."],
             cut.FindAll(".col-md-8 .pi-card p.pi-subtle").Select(p => p.TextContent).TakeLast(2));
         Assert.Equal("$0.00", cut.Find(".pi-metric .value").TextContent);

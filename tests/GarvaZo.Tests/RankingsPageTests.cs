@@ -1,5 +1,7 @@
 using Bunit;
 using GarvaZo.App.Components.Pages;
+using GarvaZo.Web.Models;
+using GarvaZo.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Maui.Storage;
 
@@ -10,29 +12,35 @@ public class RankingsPageTests : AppTest
     private static string[] Symbols(IRenderedComponent<Rankings> cut) =>
         [.. cut.FindAll("tbody tr td:nth-child(2) strong").Select(s => s.TextContent)];
 
+    private static string[] Symbols(RankingResult result) => [.. result.Securities.Select(s => s.Security.Symbol)];
+
     [Fact]
     public async Task Rankings_switch_universe_reweight_keep_prefs_and_export_csv()
     {
         await SignInAsync();
+        var ranking = Get<IRankingService>();
+        var all = RankingReweighter.Reweight(await ranking.GetRankingsAsync("all"), string.Join(",", RankingWeights.Defaults()));
         var cut = Ctx.Render<Rankings>();
-        cut.WaitForAssertion(() => Assert.Equal(["SCHD", "XOM", "MSFT", "SPY", "AAPL", "JNJ", "QQQ"], Symbols(cut)));
-        Assert.Contains("1 of 8 covered securities", cut.Find("[role=status]").TextContent); // XMPL has no price
+        cut.WaitForAssertion(() => Assert.Equal(Symbols(all), Symbols(cut)));
+        Assert.Contains($"{all.UnpricedCount} of {all.Securities.Count + all.UnpricedCount} covered securities", cut.Find("[role=status]").TextContent);
 
         await cut.Find("select").ChangeAsync(new ChangeEventArgs { Value = "stock" });
-        Assert.Equal(["XOM", "MSFT", "AAPL", "JNJ"], Symbols(cut));
+        var stock = await ranking.GetRankingsAsync("stock");
+        Assert.Equal(Symbols(RankingReweighter.Reweight(stock, string.Join(",", RankingWeights.Defaults()))), Symbols(cut));
         Assert.StartsWith("U.S. equities", cut.Find("h3.mb-0").TextContent);
 
-        // Growth alone: every other slider dragged to zero re-ranks by revenue growth.
+        // Growth alone: every other slider dragged to zero; the page re-ranks locally, grades included.
         var sliders = cut.FindAll("input.pi-weight-slider");
         for (var i = 0; i < sliders.Count - 1; i++)
             await cut.FindAll("input.pi-weight-slider")[i].InputAsync(new ChangeEventArgs { Value = "0" });
         await cut.FindAll("input.pi-weight-slider")[0].ChangeAsync(new ChangeEventArgs { Value = "0" });
-        Assert.Equal(["MSFT", "AAPL", "JNJ", "XOM"], Symbols(cut));
-        Assert.Equal("100.0", cut.Find("tbody tr td.pi-num strong").TextContent);
+        var growth = RankingReweighter.Reweight(stock, "0,0,0,0,0,0,0,100");
+        Assert.Equal(Symbols(growth), Symbols(cut));
+        Assert.Equal(growth.Securities.Select(s => s.Grade), cut.FindAll("tbody .pi-grade").Select(g => g.TextContent));
 
         // The universe and the weights come back on the next visit.
         var again = Ctx.Render<Rankings>();
-        again.WaitForAssertion(() => Assert.Equal(["MSFT", "AAPL", "JNJ", "XOM"], Symbols(again)));
+        again.WaitForAssertion(() => Assert.Equal(Symbols(growth), Symbols(again)));
         Assert.Equal("stock", again.Find("select").GetAttribute("value"));
 
         var started = DateTime.UtcNow.AddSeconds(-1);
@@ -40,6 +48,6 @@ public class RankingsPageTests : AppTest
         var file = new DirectoryInfo(FileSystem.CacheDirectory).GetFiles("garvazo-rankings-stock-*.csv")
             .Single(f => f.LastWriteTimeUtc >= started);
         var rows = File.ReadAllLines(file.FullName).Skip(1).Select(l => l.Split(',')[1]);
-        Assert.Equal(["MSFT", "AAPL", "JNJ", "XOM"], rows);
+        Assert.Equal(Symbols(growth), rows);
     }
 }

@@ -15,12 +15,10 @@ public sealed class FundamentalsApiClient(HttpClient http) : IFundamentalsClient
     /// <inheritdoc />
     public async Task<SecurityFundamentals?> GetFundamentalsAsync(string symbol, CancellationToken ct = default)
     {
-        var key = (symbol ?? string.Empty).Trim().ToUpperInvariant();
-        if (key.Length == 0) return null;
         try
         {
             // 404 (unknown symbol) and any other non-success status give null, like a failure.
-            var resp = await _http.GetAsync($"/api/fundamentals/{Uri.EscapeDataString(key)}", ct);
+            var resp = await _http.GetAsync($"/api/fundamentals/{Uri.EscapeDataString(symbol)}", ct);
             return resp.IsSuccessStatusCode ? await resp.Content.ReadFromJsonAsync<SecurityFundamentals>(ct) : null;
         }
         catch { return null; }

@@ -2356,11 +2356,13 @@ public class PriceChart : ComponentBase, IAsyncDisposable
         // the list.
         if (e.Key == "Enter")
         {
+            _searchCts?.Cancel();
             _showMatches = false;
             await LoadFromInput();
         }
         else if (e.Key == "Escape")
         {
+            _searchCts?.Cancel();
             _showMatches = false;
         }
     }
