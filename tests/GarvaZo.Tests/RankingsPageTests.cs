@@ -19,14 +19,15 @@ public class RankingsPageTests : AppTest
     {
         await SignInAsync();
         var ranking = Get<IRankingService>();
-        var all = RankingReweighter.Reweight(await ranking.GetRankingsAsync("all"), string.Join(",", RankingWeights.Defaults()));
+        var defaults = string.Join(",", RankingWeights.Defaults());
+        var all = RankingReweighter.Reweight(await ranking.GetRankingsAsync("all"), defaults);
         var cut = Ctx.Render<Rankings>();
         cut.WaitForAssertion(() => Assert.Equal(Symbols(all), Symbols(cut)));
         Assert.Contains($"{all.UnpricedCount} of {all.Securities.Count + all.UnpricedCount} covered securities", cut.Find("[role=status]").TextContent);
 
         await cut.Find("select").ChangeAsync(new ChangeEventArgs { Value = "stock" });
         var stock = await ranking.GetRankingsAsync("stock");
-        Assert.Equal(Symbols(RankingReweighter.Reweight(stock, string.Join(",", RankingWeights.Defaults()))), Symbols(cut));
+        Assert.Equal(Symbols(RankingReweighter.Reweight(stock, defaults)), Symbols(cut));
         Assert.StartsWith("U.S. equities", cut.Find("h3.mb-0").TextContent);
 
         // Growth alone: every other slider dragged to zero; the page re-ranks locally, grades included.
