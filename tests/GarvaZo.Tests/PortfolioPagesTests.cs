@@ -53,12 +53,18 @@ public class PortfolioPagesTests : AppTest
         await Set(cut.FindAll("textarea")[0], "Services keep growing");
         await Set(cut.FindAll("select")[1], nameof(ThesisHorizon.OneToThreeYr));
         await Set(cut.Find("input[type=range]"), "4");
-        await Click(cut.FindAll("button"), "Record transaction");
+        await Set(cut.Find("input[type=date]"), "2026-03-02");
+        // Recorded and shown by a user west of UTC: the table keeps the chosen day.
+        var tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
+        try { await Click(cut.FindAll("button"), "Record transaction"); }
+        finally { Environment.SetEnvironmentVariable("TZ", tz); TimeZoneInfo.ClearCachedData(); }
 
         Assert.Empty(cut.FindAll("p.pi-loss"));
         var tables = cut.FindAll("table.pi-table");
         Assert.Equal(["AAPLApple Inc.", "10", "$200.10", "$205.17", "$2,051.70", "+$50.70+2.5%", "100.0%"], Cells(tables[0].QuerySelector("tbody tr")!));
-        Assert.Equal(["Buy 📓", "AAPL", "10", "$200.00", "$1.00", "-$2,001.00"], Cells(tables[1].QuerySelector("tbody tr")!)[1..7]);
+        Assert.Equal([new DateTime(2026, 3, 2).ToString("MMM d, yyyy"), "Buy 📓", "AAPL", "10", "$200.00", "$1.00", "-$2,001.00"], Cells(tables[1].QuerySelector("tbody tr")!)[0..7]);
         var entry = (await Get<JournalApiClient>().ListAsync()).Single(j => j.Reason == "Services keep growing");
         Assert.Equal(("AAPL", "Buy", 4, ThesisHorizon.OneToThreeYr), (entry.Symbol, entry.Action, entry.Confidence, entry.Horizon));
 

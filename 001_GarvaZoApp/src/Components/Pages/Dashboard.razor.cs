@@ -684,9 +684,9 @@ public class Dashboard : ComponentBase, IDisposable
     private static string Width(decimal weight)
     {
         // Example: a weight of 0.375 gives "37.5%". Values outside 0 to 1 are clamped so the bar
-        // never overflows its track or goes negative.
+        // never overflows its track or goes negative. Invariant culture keeps the point CSS needs.
         var pct = Math.Clamp((double)weight, 0, 1) * 100;   // weight is 0..1
-        return pct.ToString("0.#") + "%";
+        return pct.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "%";
     }
 
     private void OnAuthChanged()

@@ -273,8 +273,12 @@ public class Rankings : ComponentBase, IDisposable
             _error = null;
             _needsSignIn = false;
             // On failure _base keeps the previous universe's result, but _error makes the render
-            // return before the stale table is shown.
-            _base = await Ranking.GetRankingsAsync(_universe);
+            // return before the stale table is shown. A result for a universe the user has since
+            // left is dropped, so a slow earlier request cannot overwrite the later one.
+            var universe = _universe;
+            var result = await Ranking.GetRankingsAsync(universe);
+            if (universe != _universe) return;
+            _base = result;
             Recompute();
         }
         catch (HttpRequestException e) when (e.StatusCode == System.Net.HttpStatusCode.Unauthorized)
