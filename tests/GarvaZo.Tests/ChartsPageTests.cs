@@ -54,6 +54,14 @@ public class ChartsPageTests : AppTest
         Assert.Equal(["SMA 20"], cut.FindAll(".pi-indi-chip-label").Select(c => c.TextContent));
         Assert.Equal($"Applied {setName}.", cut.Find(".pi-indi-sets-status").TextContent);
 
+        // Editing the applied set charts its new studies.
+        await Click(cut.FindAll("button"), "Manage sets");
+        await cut.Find($"[aria-label='Edit {setName}']").ClickAsync(new());
+        await cut.FindAll(".pi-indi-check-row").Single(r => r.QuerySelector(".pi-indi-menu-name")!.TextContent == "EMA").QuerySelector("input")!.ChangeAsync(new ChangeEventArgs { Value = true });
+        await Click(cut.FindAll("button"), "Save changes");
+        Assert.Equal("Saved your changes.", cut.Find(".pi-modal-body p[role=status]").TextContent);
+        Assert.Equal(["SMA 20", "EMA 20"], cut.FindAll(".pi-indi-chip-label").Select(c => c.TextContent));
+
         await cut.Find(".pi-add-watchlist-btn").ClickAsync(new());
         if (cut.FindAll(".pi-wl-pick-item").FirstOrDefault(b => b.TextContent.Contains(listName)) is { } pick)
             await pick.ClickAsync(new()); // the account has other lists too

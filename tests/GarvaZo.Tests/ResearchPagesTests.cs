@@ -1,6 +1,8 @@
 using Bunit;
 using GarvaZo.Web.Models;
+using GarvaZo.Web.Services;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GarvaZo.Tests;
 
@@ -25,6 +27,31 @@ public class ResearchPagesTests : AppTest
         await cut.Find("input[aria-label='Symbol to look up']").InputAsync(new ChangeEventArgs { Value = "zzzz" });
         await cut.FindAll("button").Single(b => b.TextContent == "Look up").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.Equal("Fundamentals are not available for ZZZZ right now.", cut.Find(".pi-card p.pi-subtle").TextContent));
+    }
+
+    /// <summary>The app's fundamentals client, with AAPL's answer held back until the test gives it.</summary>
+    private sealed class HeldFundamentals(IFundamentalsClient app, Task<SecurityFundamentals?> aapl) : IFundamentalsClient
+    {
+        public Task<SecurityFundamentals?> GetFundamentalsAsync(string symbol, CancellationToken ct = default) =>
+            symbol.Equals("AAPL", StringComparison.OrdinalIgnoreCase) ? aapl : app.GetFundamentalsAsync(symbol, ct);
+    }
+
+    [Fact]
+    public async Task Fundamentals_of_an_earlier_lookup_that_arrive_late_do_not_replace_the_current_symbols()
+    {
+        var aapl = new TaskCompletionSource<SecurityFundamentals?>();
+        Ctx.Services.AddSingleton<IFundamentalsClient>(new HeldFundamentals(Get<IFundamentalsClient>(), aapl.Task));
+        var cut = RenderAt("fundamentals");
+        foreach (var symbol in new[] { "aapl", "msft" })
+        {
+            await cut.Find("input[aria-label='Symbol to look up']").InputAsync(new ChangeEventArgs { Value = symbol });
+            await cut.FindAll("button").Single(b => b.TextContent == "Look up").ClickAsync(new());
+        }
+        cut.WaitForAssertion(() => Assert.Contains("· MSFT", cut.Find(".pi-card h3").TextContent));
+
+        aapl.SetResult(await Get<IFundamentalsClient>().GetFundamentalsAsync("AAPL"));
+        await cut.InvokeAsync(() => { });
+        Assert.Contains("· MSFT", cut.Find(".pi-card h3").TextContent);
     }
 
     [Fact]

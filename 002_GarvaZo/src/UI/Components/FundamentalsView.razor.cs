@@ -299,10 +299,11 @@ namespace GarvaZo.UI.Components
 
             _loading = true;
             // Any failure from the client is turned into null data, which renders the same "not
-            // available" card as an empty result.
-            try { _data = await Fundamentals.GetFundamentalsAsync(symbol); }
-            catch { _data = null; }
-            finally { _loading = false; }
+            // available" card as an empty result. A fetch that finishes after the symbol changed
+            // leaves _data and _loading to the newer symbol's fetch.
+            try { var data = await Fundamentals.GetFundamentalsAsync(symbol); if (symbol == _loadedSymbol) _data = data; }
+            catch { if (symbol == _loadedSymbol) _data = null; }
+            finally { if (symbol == _loadedSymbol) _loading = false; }
         }
 
         // ---- statement helpers ---------------------------------------------------------------

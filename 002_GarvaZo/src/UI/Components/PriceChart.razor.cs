@@ -2180,14 +2180,15 @@ public class PriceChart : ComponentBase, IAsyncDisposable
 
             await ReloadSets();
 
-            // Saving the applied set pushes the new snapshot so other open charts follow suit.
+            // Saving the applied set applies the new snapshot to this chart and pushes it so other
+            // open charts follow suit.
             if (SetState.ActiveSetId == savedId)
             {
-                // The reloaded copy is published rather than the draft, so the session holds what
-                // the server stored.
+                // The reloaded copy is applied rather than the draft, so the chart and the session
+                // hold what the server stored.
                 var refreshed = _sets.FirstOrDefault(s => s.Id == savedId);
                 if (refreshed is not null)
-                    PublishSession(() => SetState.Apply(refreshed.Id, refreshed.Items));
+                    ApplyItems(refreshed.Id, refreshed.Items);
             }
 
             // BackToList leaves _setNote alone, so the confirmation set next shows in the list
@@ -2848,13 +2849,17 @@ public class PriceChart : ComponentBase, IAsyncDisposable
                     .ToList(),
             };
 
-            // The symbol is captured before the await, so the check afterwards can tell whether
-            // the visitor moved to another symbol meanwhile.
+            // The symbol and the built series are captured before the await, so the check
+            // afterwards can tell whether the visitor moved to another symbol, or BuildSeries
+            // rebuilt the studies (a new range or indicator), meanwhile.
             var forSymbol = _history.Symbol;
+            var forSeries = _overlays;
             var result = await Commentary.ExplainAsync(request);
 
-            // Ignore a synthesis that finished after the user moved to another symbol.
-            if (_history is null || !string.Equals(_history.Symbol, forSymbol, StringComparison.OrdinalIgnoreCase))
+            // Ignore a synthesis that finished after the user moved to another symbol or the
+            // readings it describes were rebuilt.
+            if (_history is null || !string.Equals(_history.Symbol, forSymbol, StringComparison.OrdinalIgnoreCase)
+                || !ReferenceEquals(_overlays, forSeries))
                 return;
 
             // The disclaimer under the text is shown only when the service reports the text as

@@ -76,12 +76,12 @@ public static class FundamentalsCatalog
     {
         var t = metricName?.Trim();
         // Rejecting a leading non-letter stops Enum.TryParse from accepting numeric strings such
-        // as "3" or "-1", which it would otherwise parse as underlying values.
-        if (string.IsNullOrEmpty(t) || !char.IsLetter(t[0]))
+        // as "3" or "-1", which it would otherwise parse as underlying values. Rejecting a comma
+        // stops it from combining several names into one value, which may name another member.
+        if (string.IsNullOrEmpty(t) || !char.IsLetter(t[0]) || t.Contains(','))
             return null;
 
-        // IsDefined additionally rejects values that parse but name no member, for example
-        // comma-separated flag combinations.
+        // IsDefined additionally rejects values that parse but name no member.
         if (!Enum.TryParse<FundamentalMetric>(t, ignoreCase: false, out var metric) ||
             !Enum.IsDefined(metric))
             return null;

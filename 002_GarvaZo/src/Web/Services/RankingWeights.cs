@@ -32,7 +32,7 @@ public static class RankingWeights
 
     /// <summary>
     /// Parse a <c>?weights=</c> value back into the weight vector in <see cref="Order"/> form.
-    /// Tolerant: a missing value, or any entry that does not parse as a non-negative number (a
+    /// Tolerant: a missing value, or any entry that does not parse as a finite non-negative number (a
     /// mangled or invented link), yields the DEFAULT model — never a thrown error, never a
     /// malformed mix; factors beyond a short vector keep their defaults. It need not sum to 100
     /// (the reweighting normalises), and the values are returned UNCLAMPED — a 0 stays 0, a
@@ -57,9 +57,9 @@ public static class RankingWeights
             for (int i = 0; i < n; i++)
             {
                 // Invariant culture keeps "12.5" meaning the same for every visitor. A negative
-                // number, or "NaN" (which fails w >= 0), is rejected.
+                // number, "NaN" (which fails w >= 0), or an infinity is rejected.
                 if (double.TryParse(parts[i], System.Globalization.NumberStyles.Any,
-                        System.Globalization.CultureInfo.InvariantCulture, out double w) && w >= 0)
+                        System.Globalization.CultureInfo.InvariantCulture, out double w) && w >= 0 && double.IsFinite(w))
                 {
                     parsed[i] = w;
                 }
