@@ -630,7 +630,8 @@ public class PortfolioDetail : ComponentBase, IDisposable
             {
                 builder.OpenElement(10, "tr");
 
-                // The trade date is stored as midnight UTC of the chosen day, so it is shown as that day.
+                // The trade date is stored as midnight UTC of the chosen day, so it is shown as
+                // that day.
                 RenderCell(builder, 11, null, txn.TradeDateUtc.ToString("MMM d, yyyy"));
                 // The journal marker shows which transactions carry an entry, for example one
                 // recorded with the journal box ticked.

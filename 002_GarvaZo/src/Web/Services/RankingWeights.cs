@@ -32,8 +32,8 @@ public static class RankingWeights
 
     /// <summary>
     /// Parse a <c>?weights=</c> value back into the weight vector in <see cref="Order"/> form.
-    /// Tolerant: a missing value, or any entry that does not parse as a finite non-negative number (a
-    /// mangled or invented link), yields the DEFAULT model — never a thrown error, never a
+    /// Tolerant: a missing value, or any entry that does not parse as a finite non-negative number
+    /// (a mangled or invented link), yields the DEFAULT model — never a thrown error, never a
     /// malformed mix; factors beyond a short vector keep their defaults. It need not sum to 100
     /// (the reweighting normalises), and the values are returned UNCLAMPED — a 0 stays 0, a
     /// factor muted to zero is a genuine zero.
