@@ -37,7 +37,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
     /// </summary>
     [Parameter] public ChartSymbolList? SymbolList { get; set; }
 
-    // Search + load (the original behaviour):
+    // Search + load:
     private string _symbolInput = "";
     private string _symbol = "";
     private ChartRange _range = ChartRange.OneYear;

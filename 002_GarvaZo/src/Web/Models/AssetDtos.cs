@@ -53,7 +53,7 @@ public class AllocationSliceDto
     public decimal Weight { get; set; }
 }
 
-/// <summary>The selected portfolio's look-through blend (spec §7.3):
+/// <summary>The selected portfolio's look-through blend:
 /// equity-value-weighted fundamentals and a recursed sector rollup.</summary>
 public class PortfolioFundamentalsDto
 {
@@ -68,8 +68,7 @@ public class PortfolioFundamentalsDto
 }
 
 /// <summary>The dashboard AI panel: server-persisted artifacts only; never
-/// calls the provider (generation is explicit Generate/Refresh,
-/// spec §7.8.2).</summary>
+/// calls the provider (generation is explicit Generate/Refresh).</summary>
 public class DashboardAiDto
 {
     /// <summary>
@@ -108,7 +107,7 @@ public class HoldingDto
     public decimal CostBasis { get; set; }
     /// <summary>False when the cached quote is unusable (missing, non-positive
     /// price, unknown/unsupported currency) — broken holding rows show "—"
-    /// instead of absurd headline numbers and leaders (review B4).</summary>
+    /// instead of absurd headline numbers and leaders.</summary>
     public bool HasQuote { get; set; } = true;
 }
 

@@ -12,7 +12,7 @@ namespace GarvaZo.Web.Services;
 /// </summary>
 public static class RankingReweighter
 {
-    /// <summary>Reweight <paramref name="baseResult"/> under <paramref name="weightCsv"/> (crew#37 URL form).</summary>
+    /// <summary>Reweight <paramref name="baseResult"/> under <paramref name="weightCsv"/> (the URL form).</summary>
     public static RankingResult Reweight(RankingResult baseResult, string weightCsv) =>
         Reweight(baseResult, RankingWeights.Parse(weightCsv));
 

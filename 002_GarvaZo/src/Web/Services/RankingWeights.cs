@@ -3,7 +3,7 @@ using GarvaZo.Web.Models;
 namespace GarvaZo.Web.Services;
 
 /// <summary>
-/// The shared, embeddable way to carry the ranking model's factor weights in a URL (crew#37)
+/// The shared, embeddable way to carry the ranking model's factor weights in a URL
 /// — a single canonical comma-separated 0-100 whole-number per factor, in the FIXED
 /// <see cref="Order"/> below. Every recipient runs the identical pipeline, so the weights are
 /// the only thing a link has to carry: this codec turns them into a short string
@@ -14,7 +14,7 @@ namespace GarvaZo.Web.Services;
 public static class RankingWeights
 {
     /// <summary>
-    /// Canonical factor order for the comma-separated weights vector (crew#37). DECLARED
+    /// Canonical factor order for the comma-separated weights vector. DECLARED
     /// parameter order — Value, Income, Momentum, Quality, Stability, Profitability, Financial
     /// health, Growth — which is deliberately NOT <see cref="RankingFactor"/> enum order: the
     /// Rankings picker lists the factors this way and the URL vector follows the same order,

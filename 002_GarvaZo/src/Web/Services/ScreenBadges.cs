@@ -4,13 +4,13 @@ using GarvaZo.Web.Models;
 namespace GarvaZo.Web.Services;
 
 /// <summary>
-/// One screen badge (crew#52): a short indicator label plus its favorability class, ready for
+/// One screen badge: a short indicator label plus its favorability class, ready for
 /// the UI to dress as a pill.
 /// </summary>
 public sealed record ScreenBadge(string Label, Favorability Favorability);
 
 /// <summary>
-/// Derives the favorability badges shown on a screen's results rows (crew#52).
+/// Derives the favorability badges shown on a screen's results rows.
 ///
 /// The screen tester keeps the symbols that PASS a condition, whatever the condition means
 /// for the holder, so the badges are computed here, at RENDER time, per matched symbol from

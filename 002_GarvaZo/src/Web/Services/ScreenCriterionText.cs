@@ -4,7 +4,7 @@ namespace GarvaZo.Web.Services;
 
 /// <summary>
 /// Plain-language rendering of a screen condition's parts — lifted out of
-/// <c>ScreenResults</c> so the pair panel (crew#53 sub-fix 2 / coding#2093 Mod 2) uses the
+/// <c>ScreenResults</c> so the pair panel uses the
 /// same words, and the comparison reads visually: each side's VALUE sits next to it.
 /// </summary>
 public static class ScreenCriterionText
@@ -22,7 +22,7 @@ public static class ScreenCriterionText
         _ => op.ToString(),
     };
 
-    /// <summary>True for the run operators (<see cref="ScreenOperator.FellFor"/> / <see cref="ScreenOperator.RoseFor"/>, master part 5).</summary>
+    /// <summary>True for the run operators (<see cref="ScreenOperator.FellFor"/> / <see cref="ScreenOperator.RoseFor"/>).</summary>
     public static bool IsRunOperator(ScreenOperator op) =>
         op is ScreenOperator.FellFor or ScreenOperator.RoseFor;
 
@@ -32,7 +32,7 @@ public static class ScreenCriterionText
         && Enum.TryParse(c.Op, ignoreCase: false, out ScreenOperator op)
         && IsRunOperator(op);
 
-    /// <summary>"left op right [ within W bars ]" — the plain rendering of one condition (decision 18).</summary>
+    /// <summary>"left op right [ within W bars ]" — the plain rendering of one condition.</summary>
     public static string CriterionLabel(ScreenCriterion? c)
     {
         if (c is null)
@@ -43,7 +43,7 @@ public static class ScreenCriterionText
         // "within 1 bar" is singular, and any other count is plural.
         string within = c.Within is { } w ? $" within {w} bar{(w == 1 ? "" : "s")}" : "";
 
-        // Run condition (op FellFor / RoseFor): "<metric> fell for <N> bars [ ending N bars ago ]"; the Right operand is the N count (decision 23).
+        // Run condition (op FellFor / RoseFor): "<metric> fell for <N> bars [ ending N bars ago ]"; the Right operand is the N count.
         if (knownOp && IsRunOperator(op))
         {
             // A missing or non-finite count becomes 0, which renders as "an unset number of bars".
@@ -115,7 +115,7 @@ public static class ScreenCriterionText
         {
             case ScreenOperandType.Constant:
                 // A rate-like threshold (0.01 next to a %-metric) renders as the percent it
-                // thresholds, unit-aware (crew#31 follow-up): "2%", not "0.02", when the other
+                // thresholds, unit-aware: "2%", not "0.02", when the other
                 // operand is a percent metric.
                 return DisplayValue(o, o.Value, other);
             case ScreenOperandType.Fundamental:
@@ -142,7 +142,7 @@ public static class ScreenCriterionText
 
     /// <summary>
     /// A criterion operand's CURRENT value rendered as the plain text the pair panel shows
-    /// beside it (crew#53 sub-fix 2 / coding#2093 Mod 2): a %-metric as "22.5%" (with
+    /// beside it: a %-metric as "22.5%" (with
     /// <paramref name="other"/> supplying the unit when <paramref name="operand"/> is a plain
     /// constant, e.g. a 0.01 threshold next to NetProfitMargin), a dollar amount as a short
     /// money figure, anything else as a general number.

@@ -4,8 +4,8 @@ using GarvaZo.Web.Models;
 namespace GarvaZo.Web.Services;
 
 /// <summary>
-/// Stored-screen serialization plus the versioned materializer (spec
-/// §11.9.2, §17.4). JSON uses the web camelCase convention. Enum names are
+/// Stored-screen serialization plus the versioned materializer.
+/// JSON uses the web camelCase convention. Enum names are
 /// canonical; save-time materializes known fields to their canonical
 /// encoding (and any saved params), preserving Within.
 /// </summary>
@@ -33,7 +33,7 @@ public static class ScreenSerialization
 
     /// <summary>Stored version: a screen that genuinely uses relative
     /// retained-symbol anchors needs v2; everything else stays v1 so old
-    /// builds keep reading it (§11.4).</summary>
+    /// builds keep reading it.</summary>
     public static int RequiredVersion(ScreenDefinition screen)
     {
         // Only direct children of the root are scanned. A missing screen, root or child list
@@ -209,7 +209,7 @@ public static class ScreenSerialization
     }
 
     /// <summary>Time operators count runs; the count constant must be a
-    /// constant whole number of sessions >= 1 (§11.1).</summary>
+    /// constant whole number of sessions >= 1.</summary>
     private static CriterionProblem RunLengthProblem(ScreenOperand right)
     {
         // Type is compared to the canonical name, which works here because MaterializeOperand has
