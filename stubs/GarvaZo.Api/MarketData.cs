@@ -209,7 +209,7 @@ public sealed class MarketData
     /// <summary>
     /// Scores each priced security of the universe 0–100 on every RankingModel factor: its
     /// percentile among the universe's securities that have the factor's field (direction from
-    /// HigherIsBetter), RankingModel.NeutralScore when the field is missing. Composite, sort and rank
+    /// ScoresHigher), RankingModel.NeutralScore when the field is missing. Composite, sort and rank
     /// are RankingReweighter's under the model's own weights.
     /// </summary>
     public RankingResult Rank(string universe)
@@ -223,8 +223,8 @@ public sealed class MarketData
         {
             var input = Inputs.TryGetValue(def.InputField, out var i) ? i
                 : throw new InvalidOperationException($"No input for ranking field '{def.InputField}'.");
-            var lowerIsBetter = def.HigherIsBetter.StartsWith("Lower", StringComparison.OrdinalIgnoreCase)
-                                || def.HigherIsBetter.StartsWith("Smaller", StringComparison.OrdinalIgnoreCase);
+            var lowerIsBetter = def.ScoresHigher.StartsWith("Lower", StringComparison.OrdinalIgnoreCase)
+                                || def.ScoresHigher.StartsWith("Smaller", StringComparison.OrdinalIgnoreCase);
             var values = priced.Select(input.Value).ToList();
             var present = values.OfType<decimal>().ToList();
             for (var r = 0; r < rows.Count; r++)
@@ -247,7 +247,7 @@ public sealed class MarketData
                     Factor = def.Factor, Weight = def.Weight, Score = score,
                     Detail = peers == 0
                         ? $"{def.InputField} {input.Show(v)} — no peers to compare with"
-                        : $"{def.InputField} {input.Show(v)} — better than {worse + 0.5 * ties:0.#} of {peers} peers ({char.ToLowerInvariant(def.HigherIsBetter[0]) + def.HigherIsBetter[1..]} scores higher)",
+                        : $"{def.InputField} {input.Show(v)} — better than {worse + 0.5 * ties:0.#} of {peers} peers ({char.ToLowerInvariant(def.ScoresHigher[0]) + def.ScoresHigher[1..]} scores higher)",
                 });
             }
         }

@@ -20,7 +20,7 @@ public class Rankings : ComponentBase, IDisposable
     [Inject] private IRankingService Ranking { get; set; } = default!;
 
     private string _universe = "all";
-    private int[] _w = RankingWeights.Defaults();
+    private int[] _weights = RankingWeights.Defaults();
     private RankingResult? _base;    // result loaded for the selected universe
     private RankingResult? _custom;  // local re-blend under the current slider weights
     private string? _error;
@@ -28,9 +28,9 @@ public class Rankings : ComponentBase, IDisposable
     private bool _exporting;
     private string? _exportNote;
 
-    private int TotalPoints => _w.Sum();
+    private int TotalPoints => _weights.Sum();
 
-    private bool IsAtDefaults => _w.AsSpan().SequenceEqual(RankingWeights.Defaults());
+    private bool IsAtDefaults => _weights.AsSpan().SequenceEqual(RankingWeights.Defaults());
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -141,7 +141,7 @@ public class Rankings : ComponentBase, IDisposable
             builder.OpenElement(61, "div");
             builder.AddAttribute(62, "class", "pi-subtle");
             builder.AddAttribute(63, "style", "font-size:.74rem;");
-            builder.AddContent(64, def.HigherIsBetter);
+            builder.AddContent(64, def.ScoresHigher);
             builder.CloseElement();
             builder.CloseElement();
             builder.AddMarkupContent(65, " ");
@@ -152,7 +152,7 @@ public class Rankings : ComponentBase, IDisposable
             builder.AddAttribute(69, "min", "0");
             builder.AddAttribute(70, "max", "100");
             builder.AddAttribute(71, "step", "5");
-            builder.AddAttribute(72, "value", _w[idx]);
+            builder.AddAttribute(72, "value", _weights[idx]);
             // oninput re-ranks locally on every drag step, while onchange below saves only when
             // the drag ends, so the server is not called for each step.
             builder.AddAttribute(73, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => OnSlide(idx, e)));
@@ -172,7 +172,7 @@ public class Rankings : ComponentBase, IDisposable
             builder.AddAttribute(84, "class", "pi-subtle");
             builder.AddAttribute(85, "style", "font-size:.74rem;");
             builder.AddContent(86, "(");
-            builder.AddContent(87, _w[idx]);
+            builder.AddContent(87, _weights[idx]);
             builder.AddContent(88, ")");
             builder.CloseElement();
             builder.CloseElement();
@@ -243,7 +243,7 @@ public class Rankings : ComponentBase, IDisposable
         // Universe and weights go back to defaults before the saved prefs are read, so signing out
         // or switching accounts never carries over the previous user's choices.
         _universe = "all";
-        _w = RankingWeights.Defaults();
+        _weights = RankingWeights.Defaults();
 
         if (Auth.IsAuthenticated)
         {
@@ -253,13 +253,13 @@ public class Rankings : ComponentBase, IDisposable
                 // A saved universe is only used when it still appears in Ranking.Universes;
                 // otherwise the page stays on "all" rather than asking for a universe that no
                 // longer exists.
-                if (!string.IsNullOrWhiteSpace(p.Universe) && Ranking.Universes.Any(u => u.Item1 == p.Universe))
+                if (!string.IsNullOrWhiteSpace(p.Universe) && Ranking.Universes.Any(u => u.Key == p.Universe))
                     _universe = p.Universe;
                 var parsed = ParseWeights(p.Weights);
                 // A null result (empty, wrong count, non-numeric or negative) keeps the defaults
                 // instead of a partial weight array that would go out of step with
                 // RankingWeights.Order.
-                if (parsed is not null) _w = parsed;
+                if (parsed is not null) _weights = parsed;
             }
         }
 
@@ -297,9 +297,9 @@ public class Rankings : ComponentBase, IDisposable
     {
         if (_base is null) return;
         var weights = new Dictionary<RankingFactor, double>();
-        // _w is indexed by position in RankingWeights.Order, so this map stays correct only while
+        // _weights is indexed by position in RankingWeights.Order, so this map stays correct only while
         // the array length and that order agree.
-        for (var i = 0; i < RankingWeights.Order.Count; i++) weights[RankingWeights.Order[i]] = _w[i];
+        for (var i = 0; i < RankingWeights.Order.Count; i++) weights[RankingWeights.Order[i]] = _weights[i];
         _custom = RankingReweighter.Reweight(_base, weights);
     }
 
@@ -309,7 +309,7 @@ public class Rankings : ComponentBase, IDisposable
         {
             // Clamping to the slider's 0 to 100 range keeps an out-of-range value from skewing the
             // blend; text that fails to parse is ignored and the weight stays as it was.
-            _w[idx] = Math.Clamp(v, 0, 100);
+            _weights[idx] = Math.Clamp(v, 0, 100);
             Recompute();
         }
     }
@@ -324,7 +324,7 @@ public class Rankings : ComponentBase, IDisposable
 
     private async Task ResetDefaults()
     {
-        _w = RankingWeights.Defaults();
+        _weights = RankingWeights.Defaults();
         Recompute();
         await Persist();
     }
@@ -333,8 +333,7 @@ public class Rankings : ComponentBase, IDisposable
     {
         // Signed-out users still re-rank locally; nothing is saved for them.
         if (!Auth.IsAuthenticated) return;
-        var q = RankingWeights.ToQuery(_w);
-        await Prefs.SaveAsync(new RankingPrefsDto { Weights = q, Universe = _universe });
+        await Prefs.SaveAsync(new RankingPrefsDto { Weights = RankingWeights.ToQuery(_weights), Universe = _universe });
     }
 
     // Download a snapshot artifact (CSV / report) with the same weights and universe as the
@@ -349,7 +348,7 @@ public class Rankings : ComponentBase, IDisposable
         _exportNote = "Preparing…";
         try
         {
-            var q = RankingWeights.ToQuery(_w);
+            var q = RankingWeights.ToQuery(_weights);
             // The universe id and weight query are put into the URL as they are, not escaped.
             var url = $"/rankings/{path}?universe={_universe}&w={q}";
 
@@ -446,11 +445,11 @@ public class Rankings : ComponentBase, IDisposable
     /// </summary>
     private string Normalized(int i)
     {
-        var total = _w.Sum();
+        var total = _weights.Sum();
         // With every weight at zero the factors count equally, so each shows 100 / 8 = 12.5, which
         // rounds to 12%.
         if (total <= 0) return Math.Round(100d / RankingWeights.Order.Count).ToString("0");
-        return Math.Round(100d * _w[i] / total).ToString("0");
+        return Math.Round(100d * _weights[i] / total).ToString("0");
     }
 
     /// <summary>

@@ -49,7 +49,7 @@ public class MethodologyContent : ComponentBase
             builder.AddContent(19, f.Measures);
             builder.CloseElement();
             builder.OpenElement(20, "td");
-            builder.AddContent(21, f.HigherIsBetter);
+            builder.AddContent(21, f.ScoresHigher);
             builder.CloseElement();
             builder.OpenElement(22, "td");
             builder.AddContent(23, f.InputField);

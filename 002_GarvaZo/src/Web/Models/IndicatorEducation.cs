@@ -536,30 +536,29 @@ public static class IndicatorEducation
             case IndicatorKind.StandardErrorBands:
                 // Band kinds need both the last close and a finite secondary band value. If either
                 // is missing or non-finite the result is None rather than a guess.
-                if (lastClose is not { } c1 || double.IsNaN(c1) || double.IsInfinity(c1))
+                if (lastClose is not { } close || double.IsNaN(close) || double.IsInfinity(close))
                 {
                     return Favorability.None;
                 }
 
-                if (secondary is not { } b1 || double.IsNaN(b1) || double.IsInfinity(b1))
+                if (secondary is not { } lowerBand || double.IsNaN(lowerBand) || double.IsInfinity(lowerBand))
                 {
                     return Favorability.None;
                 }
 
-                var mid = value;
-                return c1 >= mid ? Favorability.Bearish : (c1 <= b1 ? Favorability.Bullish : Favorability.Neutral);
+                return close >= value ? Favorability.Bearish : (close <= lowerBand ? Favorability.Bullish : Favorability.Neutral);
 
             // Aroon-Up is compared directly with Aroon-Down. Equal values are neutral. Example: Up
             // 80 against Down 40 is bullish.
             case IndicatorKind.Aroon: // primaryValue = Aroon-Up, secondary = Aroon-Down
-                if (secondary is not { } aDown1 || double.IsNaN(aDown1) || double.IsInfinity(aDown1))
+                if (secondary is not { } aroonDown || double.IsNaN(aroonDown) || double.IsInfinity(aroonDown))
                 {
                     // Without Aroon-Down there is no comparison to make, so the result is None
                     // even though Aroon-Up is valid.
                     return Favorability.None;
                 }
 
-                return value > aDown1 ? Favorability.Bullish : (aDown1 > value ? Favorability.Bearish : Favorability.Neutral);
+                return value > aroonDown ? Favorability.Bullish : (aroonDown > value ? Favorability.Bearish : Favorability.Neutral);
             case IndicatorKind.Vortex: // primaryValue = +VI, secondary = −VI
                 // +VI is compared with −VI. A missing or non-finite −VI gives None.
                 if (secondary is not { } minus || double.IsNaN(minus) || double.IsInfinity(minus))

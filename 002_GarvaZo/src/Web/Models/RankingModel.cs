@@ -17,7 +17,7 @@ public enum RankingFactor
 /// A named, weighted ranking factor plus the field it reads and how it scores.
 /// </summary>
 public sealed record FactorDefinition(
-    RankingFactor Factor, string Name, double Weight, string Measures, string HigherIsBetter, string InputField);
+    RankingFactor Factor, string Name, double Weight, string Measures, string ScoresHigher, string InputField);
 
 /// <summary>
 /// The published scoring model: eight investor-understandable factors, each expressed as a
