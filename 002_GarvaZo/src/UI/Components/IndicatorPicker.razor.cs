@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GarvaZo.Web.Models;
+using GarvaZo.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -71,7 +72,7 @@ namespace GarvaZo.UI.Components
         /// <summary>
         /// Twelve active studies is the cap, and it counts instances, not distinct kinds.
         /// </summary>
-        private bool AtCap => ActiveSafe.Count >= 12;
+        private bool AtCap => ActiveSafe.Count >= IndicatorSetSerialization.MaxIndicators;
 
         private bool RowVisible(IndicatorInfo info) =>
             _normQuery.Length == 0 || IndicatorCatalog.Matches(info, _normQuery);
@@ -356,7 +357,7 @@ namespace GarvaZo.UI.Components
                     __builder.AddAttribute(129, "style", "font-size:.78rem;");
                     __builder.AddAttribute(130, "role", "status");
                     __builder.AddMarkupContent(131, "\n                You've added the maximum of ");
-                    __builder.AddContent(132, 12);
+                    __builder.AddContent(132, IndicatorSetSerialization.MaxIndicators);
                     __builder.AddMarkupContent(133, " studies. Remove one to add another.\n            ");
                     __builder.CloseElement();
                 }

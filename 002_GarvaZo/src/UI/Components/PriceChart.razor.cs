@@ -2138,7 +2138,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
         // The 100-set limit only applies to creating a set, and it is counted against the list
         // loaded into _sets. Editing an existing set is never blocked by it.
         var isNew = _editingSetId is null;
-        if (isNew && _sets.Count >= 100)
+        if (isNew && _sets.Count >= IndicatorSetSerialization.MaxSetsPerUser)
         {
             _setNote = "You've reached the limit of 100 saved sets. Delete one to add another.";
             return;

@@ -33,10 +33,9 @@ public sealed class RankedSecurity
     /// <summary>Intuitive letter grade for the composite.</summary>
     public string Grade => RankingModel.LetterGrade(Composite);
     /// <summary>
-    /// The 50 repeats NeutralScore as a literal, so a missing factor reads as neutral; the two
-    /// values must be kept equal.
+    /// A missing factor reads as neutral (<see cref="RankingModel.NeutralScore"/>).
     /// </summary>
-    public double FactorScoreFor(RankingFactor f) => Factors.FirstOrDefault(x => x.Factor == f)?.Score ?? 50;
+    public double FactorScoreFor(RankingFactor f) => Factors.FirstOrDefault(x => x.Factor == f)?.Score ?? RankingModel.NeutralScore;
 }
 
 /// <summary>Result of a ranking run, including the model version that produced it.</summary>

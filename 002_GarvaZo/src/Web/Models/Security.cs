@@ -19,10 +19,7 @@ public enum AssetType
 /// </summary>
 public class Security
 {
-    /// <summary>
-    /// Same 16-character limit as TransactionInputValidator.MaxSymbolLength.
-    /// </summary>
-    [Key, MaxLength(16)]
+    [Key, MaxLength(TransactionInputValidator.MaxSymbolLength)]
     public string Symbol { get; set; } = string.Empty;
 
     [MaxLength(160)]
