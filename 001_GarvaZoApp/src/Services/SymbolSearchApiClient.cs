@@ -22,8 +22,7 @@ public sealed class SymbolSearchApiClient(HttpClient http) : ISymbolSearchClient
         try
         {
             var url = $"/api/symbols/search?q={Uri.EscapeDataString(query)}";
-            var results = await _http.GetFromJsonAsync<SymbolMatch[]>(url, ct);
-            return results ?? Array.Empty<SymbolMatch>();
+            return await _http.GetFromJsonAsync<SymbolMatch[]>(url, ct) ?? Array.Empty<SymbolMatch>();
         }
         catch
         {

@@ -194,7 +194,7 @@ public class Portfolios : ComponentBase, IDisposable
 
         builder.OpenElement(76, "button");
         builder.AddAttribute(77, "class", "btn btn-gold w-100");
-        builder.AddAttribute(78, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(Create)));
+        builder.AddAttribute(78, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Create));
         builder.AddAttribute(79, "disabled", _creating);
         builder.AddContent(80, _creating ? "Creating…" : "Create portfolio");
         builder.CloseElement();

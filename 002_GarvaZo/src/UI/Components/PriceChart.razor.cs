@@ -372,7 +372,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
         builder.AddMarkupContent(76, "\n");
         builder.OpenComponent<IndicatorPicker>(77);
         builder.AddComponentParameter(78, "Layout", PickerLayout.CompactList);
-        builder.AddComponentParameter(79, "Active", (IReadOnlyList<IndicatorSpec>)_active);
+        builder.AddComponentParameter(79, "Active", _active);
         builder.AddComponentParameter(80, "OnAdd", EventCallback.Factory.Create<IndicatorKind>(this, AddIndicator));
         builder.AddComponentParameter(81, "Note", _pickerNote);
         builder.AddComponentParameter(82, "IdPrefix", "pi-pick-tb");
@@ -1467,7 +1467,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
         builder.AddMarkupContent(659, "\n");
         builder.OpenComponent<IndicatorPicker>(660);
         builder.AddComponentParameter(661, "Layout", PickerLayout.Grid);
-        builder.AddComponentParameter(662, "Active", (IReadOnlyList<IndicatorSpec>)_editorActive);
+        builder.AddComponentParameter(662, "Active", _editorActive);
         builder.AddComponentParameter(663, "OnAdd", EventCallback.Factory.Create<IndicatorKind>(this, AddEditorIndicator));
         builder.AddComponentParameter(664, "OnRemoveKind", EventCallback.Factory.Create<IndicatorKind>(this, RemoveEditorKind));
         builder.AddComponentParameter(665, "OnRemoveOne", EventCallback.Factory.Create<IndicatorKind>(this, RemoveOneEditorKind));
@@ -1643,9 +1643,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
 
         // A pre-loaded analysis symbol list wins over restored state: its studies and range are the
         // curriculum a lesson is built on, not a trader's last session.
-        IReadOnlyList<ChartSymbolListItem>? listItems = SymbolList?.Items;
-        bool hasList = listItems is { Count: > 0 };
-        if (hasList)
+        if (SymbolList?.Items is { Count: > 0 })
         {
             // A list without studies leaves the session's studies in place. Only a non-empty study
             // list replaces them.
@@ -2469,8 +2467,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
     {
         try
         {
-            var result = await Holdings.GetHoldingsAsync();
-            _holdings = result;
+            _holdings = await Holdings.GetHoldingsAsync();
         }
         catch
         {
@@ -2488,8 +2485,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
     {
         try
         {
-            var result = await Watchlists.GetWatchlistsAsync();
-            _watchlists = result;
+            _watchlists = await Watchlists.GetWatchlistsAsync();
         }
         catch
         {
@@ -2597,8 +2593,7 @@ public class PriceChart : ComponentBase, IAsyncDisposable
         _watchlistBusy = true;
         try
         {
-            var added = await Watchlists.AddSymbolAsync(listId, symbol);
-            if (added)
+            if (await Watchlists.AddSymbolAsync(listId, symbol))
             {
                 // The lists are reloaded so the new item is listed in the rail and
                 // CanAddToWatchlist hides the button for this symbol.

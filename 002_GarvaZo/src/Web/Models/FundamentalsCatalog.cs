@@ -19,7 +19,7 @@ public sealed record FundamentalMetricInfo(
     /// <summary>
     /// A null snapshot yields null instead of invoking the selector.
     /// </summary>
-    public decimal? Value(FundamentalsSnapshot? snapshot) => snapshot is null ? (decimal?)null : Selector(snapshot);
+    public decimal? Value(FundamentalsSnapshot? snapshot) => snapshot is null ? null : Selector(snapshot);
 }
 
 public static class FundamentalsCatalog
@@ -111,8 +111,7 @@ public static class FundamentalsCatalog
 
     internal static string Collapse(string s)
     {
-        var chars = s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray();
-        return new string(chars);
+        return new string(s.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
     }
 
     private static int Score(FundamentalMetricInfo info, string q, string qc) => Score(_search[info.Metric], q, qc);
